@@ -144,4 +144,27 @@ namespace game_01
             buf = null;
         }
     }//class 
+
+    public delegate void DgMmTimerCallback(int uTimerID, int uMsg, int dwUser, int dw1, int dw2);
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MmTime
+    {
+        public uint wType;
+        public uint ms;
+        public uint pad;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct TimeCaps
+    {
+        public uint wPeriodMin;
+        public uint wPeriodMax;
+    }
+
+    public enum TimerFlag
+    {
+        OneShot = 0,
+        Periodic = 1
+    }
 }

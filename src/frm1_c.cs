@@ -13,11 +13,8 @@ using System.Management;
 using System.Collections.Concurrent;
 
 using NAudio;
-using NAudio.Vorbis;
 using NAudio.Wave;
 
-using CSCore.Codecs.FLAC;
-using NAudio.WindowsMediaFormat;
 
 namespace game_01
 {
