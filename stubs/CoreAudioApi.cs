@@ -25,8 +25,12 @@ namespace NAudio.CoreAudioApi {
 		internal MMDevice (string path) {
 			ID = Path.GetFullPath (path);
 			using (var reader = new WaveFileReader (ID)) {
-				// An extensible header (sox writes one above 16 bits) counts as its plain PCM or float format.
-				AudioClient = new AudioClient { format = reader.WaveFormat is WaveFormatExtensible x ? x.ToStandardWaveFormat () : reader.WaveFormat };
+				// sox writes an extensible header above 16 bits: its sub-format tag (1 PCM, 3 float) counts.
+				var f = reader.WaveFormat;
+				if (f.Encoding == WaveFormatEncoding.Extensible && f is WaveFormatExtraData x) {
+					f = BitConverter.ToUInt16 (x.ExtraData, 6) == 3 ? WaveFormat.CreateIeeeFloatWaveFormat (f.SampleRate, f.Channels) : new WaveFormat (f.SampleRate, f.BitsPerSample, f.Channels);
+				}
+				AudioClient = new AudioClient { format = f };
 			}
 		}
 		public string FriendlyName => Path.GetFileName (ID);

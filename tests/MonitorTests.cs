@@ -31,10 +31,8 @@ namespace game_01.Tests {
 			using (var r = new WaveFileReader (outp)) {
 				fmt = r.WaveFormat;
 				var fl = new float [r.SampleCount];
-				var fr = new float [fmt.Channels];
 				for (int i = 0; i < fl.Length; i++) {
-					fr = r.ReadNextSampleFrame ();
-					fl [i] = fr [0];
+					fl [i] = r.ReadNextSampleFrame () [0];
 				}
 				return fl;
 			}
