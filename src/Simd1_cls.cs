@@ -151,7 +151,7 @@ namespace game_01 {
 				fl [i] = dat [0] [x];
 				fr [i] = dat [1] [x];
 				ce [i] = Cen (x);
-				if (!rb_5) {
+				if (!rb_5 && ch == 6) {
 					//移動平均
 					for (int k = 0; k < cou; k++) {
 						lfe [i] += Cen (x - k);
