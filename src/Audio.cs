@@ -142,8 +142,8 @@ namespace game_01 {
 
 
 			//出来た分を一つに纏める
-			var lin = new float [] { ok_l [0] [0] };
-			var rin = new float [] { ok_r [0] [0] };
+			var lin = Array.Empty<float> ();
+			var rin = Array.Empty<float> ();
 
 			//行程が完了するまで待機
 			Tsk_end_ary (ref tsk_ary);
@@ -256,6 +256,10 @@ namespace game_01 {
 				var ok = 32;
 				if (!Wave_ck_set (wasapi_rec.WaveFormat.SampleRate,ref ok,devi_rec)) {
 					MessageBox.Show ("mixer error");
+					_xa.Dispose ();
+					wasapi_rec.Dispose ();
+					devi_rec.Dispose ();
+					com_enu.Dispose ();
 					return -1;
 				}
 				nf = Set_naudio_bit (wasapi_rec.WaveFormat.SampleRate,ok,2);
@@ -272,6 +276,8 @@ namespace game_01 {
 				MessageBox.Show ("error start");
 				_xa.Dispose ();
 				wasapi_rec.Dispose ();
+				devi_rec.Dispose ();
+				com_enu.Dispose ();
 				return -1;
 			}
 

@@ -367,11 +367,11 @@ namespace game_01
                 int _ne2 = (int)((double)hz * wait_addint2 / 1000.0);
 
                 wait_save_a = new float[2][][];
-                if (pcm_num == 0 && dat[0] != null && _ne > dat[0].Length)
+                if (pcm_num == 1 && dat[0] != null && _ne > dat[0].Length)
                 {
                     _ne = dat[0].Length;
                 }
-                if (pcm_num == 1 && dat[0] != null && _ne2 > dat[0].Length)
+                if (pcm_num == 0 && dat[0] != null && _ne2 > dat[0].Length)
                 {
                     _ne2 = dat[0].Length;
                 }

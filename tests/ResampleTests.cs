@@ -70,15 +70,13 @@ namespace game_01.Tests {
 			foreach (var (simd, fma) in forms) {
 				Env.Simd (simd,false,fma);
 				var o = Audio.High_tone (w,2,0.5m);
-				// The first sample leads the joined slices.
-				Assert.Equal (1 + 2000,o [0].Length);
-				Assert.Equal (w [0] [0],o [0] [0]);
+				Assert.Equal (2000,o [0].Length);
 				for (int c = 0; c < 2; c++) {
 					for (int k = 0; k < 999; k++) {
-						Assert.Equal (w [c] [k],o [c] [1 + 2 * k],1e-6);
-						Assert.Equal ((w [c] [k] + w [c] [k + 1]) / 2,o [c] [2 + 2 * k],1e-6);
+						Assert.Equal (w [c] [k],o [c] [2 * k],1e-6);
+						Assert.Equal ((w [c] [k] + w [c] [k + 1]) / 2,o [c] [1 + 2 * k],1e-6);
 					}
-					Assert.Equal (w [c] [999],o [c] [2000]);
+					Assert.Equal (w [c] [999],o [c] [1999]);
 				}
 			}
 		}
