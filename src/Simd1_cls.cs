@@ -31,8 +31,8 @@ namespace game_01 {
 
 			switch (form) {
 				case 0:
-					vl = (float)(l0 + dl * t);
-					vr = (float)(r0 + dr * t);
+					vl = Leap_single (l [i],l [i2],t);
+					vr = Leap_single (r [i],r [i2],t);
 					return;
 				case 1:
 					var tt = Vector128.Create (t);

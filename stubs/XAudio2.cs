@@ -105,6 +105,7 @@ namespace SharpDX.XAudio2 {
 				}
 				var v = device.master_volume;
 				var n = format.BitsPerSample / 8;
+				var max = (1L << (n * 8 - 1)) - 1;
 				for (var i = 0; i + n <= b.Length; i += n) {
 					if (format.Encoding == WaveFormatEncoding.IeeeFloat) {
 						BitConverter.GetBytes (BitConverter.ToSingle (b, i) * v).CopyTo (b, i);
@@ -114,7 +115,6 @@ namespace SharpDX.XAudio2 {
 					for (var k = n - 2; k >= 0; k--) {
 						s = s << 8 | b [i + k];
 					}
-					var max = (1L << (n * 8 - 1)) - 1;
 					s = (long)Math.Max (-max - 1, Math.Min (max, Math.Round (s * (double)v)));
 					for (var k = 0; k < n; k++) {
 						b [i + k] = (byte)(s >> (8 * k));
