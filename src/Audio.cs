@@ -91,16 +91,16 @@ namespace game_01 {
 					if (!swi) {
 						//非SIMD
 						if (use_fma) {
-							Hige_tone_proc_alu_fma (s,e,pitch,wave,out n,out n2);
+							High_tone_proc_alu_fma (s,e,pitch,wave,out n,out n2);
 						} else {
-						    Hige_tone_proc_alu (s,e,pitch,wave,out n,out n2);
+						    High_tone_proc_alu (s,e,pitch,wave,out n,out n2);
 						}
 					} else {
 						//SIMD
 						if (use_fma) {
-							Hige_tone_proc_sse2_fma (s,e,pitch,wave,out n,out n2);
+							High_tone_proc_sse2_fma (s,e,pitch,wave,out n,out n2);
 						} else {
-						    Hige_tone_proc_sse2_only (s,e,pitch,wave,out n,out n2);
+						    High_tone_proc_sse2_only (s,e,pitch,wave,out n,out n2);
 						}
 					}
 
@@ -123,16 +123,16 @@ namespace game_01 {
 				if (use_fma) {
 					// Output arguments are passed in reversed order here compared with the worker
 					// tasks, so e2 holds the left part and e1 the right.
-					Hige_tone_proc_alu_fma (qq,ww,pitch,wave,out e2,out e1);
+					High_tone_proc_alu_fma (qq,ww,pitch,wave,out e2,out e1);
 				} else {
-					Hige_tone_proc_alu (qq,ww,pitch,wave,out e2,out e1);
+					High_tone_proc_alu (qq,ww,pitch,wave,out e2,out e1);
 				}
 			} else {
 				//SIMD
 				if (use_fma) {
-					Hige_tone_proc_sse2_fma (qq,ww,pitch,wave,out e2,out e1);
+					High_tone_proc_sse2_fma (qq,ww,pitch,wave,out e2,out e1);
 				} else {
-				    Hige_tone_proc_sse2_only (qq,ww,pitch,wave,out e2,out e1);
+				    High_tone_proc_sse2_only (qq,ww,pitch,wave,out e2,out e1);
 				}
 			}
 

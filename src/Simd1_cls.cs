@@ -94,7 +94,7 @@ namespace game_01 {
 		/// <summary>
 		/// (int)((e - s) * pitch) samples of the slice [s, e), sample j read at s + j / pitch.
 		/// </summary>
-		private static void Hige_tone (int form, int s, int e, decimal pitch, float [][] wave, out float [] n, out float [] n2) {
+		private static void High_tone_proc (int form, int s, int e, decimal pitch, float [][] wave, out float [] n, out float [] n2) {
 			n = new float [(int)((e - s) * pitch)];
 			n2 = new float [n.Length];
 			var stp = (double)(decimal.One / pitch);
@@ -107,17 +107,17 @@ namespace game_01 {
 			}
 		}
 
-		public static void Hige_tone_proc_alu (int s, int e, decimal pitch, float [][] wave, out float [] n, out float [] n2) =>
-			Hige_tone (0,s,e,pitch,wave,out n,out n2);
+		public static void High_tone_proc_alu (int s, int e, decimal pitch, float [][] wave, out float [] n, out float [] n2) =>
+			High_tone_proc (0,s,e,pitch,wave,out n,out n2);
 
-		public static void Hige_tone_proc_alu_fma (int s, int e, decimal pitch, float [][] wave, out float [] n, out float [] n2) =>
-			Hige_tone (1,s,e,pitch,wave,out n,out n2);
+		public static void High_tone_proc_alu_fma (int s, int e, decimal pitch, float [][] wave, out float [] n, out float [] n2) =>
+			High_tone_proc (1,s,e,pitch,wave,out n,out n2);
 
-		public static void Hige_tone_proc_sse2_only (int s, int e, decimal pitch, float [][] wave, out float [] n, out float [] n2) =>
-			Hige_tone (2,s,e,pitch,wave,out n,out n2);
+		public static void High_tone_proc_sse2_only (int s, int e, decimal pitch, float [][] wave, out float [] n, out float [] n2) =>
+			High_tone_proc (2,s,e,pitch,wave,out n,out n2);
 
-		public static void Hige_tone_proc_sse2_fma (int s, int e, decimal pitch, float [][] wave, out float [] n, out float [] n2) =>
-			Hige_tone (3,s,e,pitch,wave,out n,out n2);
+		public static void High_tone_proc_sse2_fma (int s, int e, decimal pitch, float [][] wave, out float [] n, out float [] n2) =>
+			High_tone_proc (3,s,e,pitch,wave,out n,out n2);
 
 		#endregion
 
