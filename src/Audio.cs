@@ -67,8 +67,7 @@ namespace game_01 {
 		/// Splits the sample range across tasks; slot 0 runs on the calling thread and the others
 		/// on the pool, then the parts are joined in slot order.
 		/// </summary>
-		public static float[][] High_tone (float[][] wave, int ch, decimal pit) {
-			var hz = ch;
+		public static float[][] High_tone (float[][] wave, int hz, decimal pit) {
 			var siz = wave[0].Length;
 			var pitch = decimal.One / pit;
 
@@ -110,34 +109,30 @@ namespace game_01 {
 			}
 
 			//自分自身の行程だけ実行する
-			var qq = str [0];
-			var ww = str [1];
-			var id2 = 0;
-			var swi2 = simd [0];
+			var s2 = str [0];
+			var e2 = str [1];
 
-			float [] e1 = null;
-			float [] e2 = null;
+			float [] n1 = null;
+			float [] n1_2 = null;
 
-			if (!swi2) {
+			if (!simd [0]) {
 				//非SIMD
 				if (use_fma) {
-					// Output arguments are passed in reversed order here compared with the worker
-					// tasks, so e2 holds the left part and e1 the right.
-					High_tone_proc_alu_fma (qq,ww,pitch,wave,out e2,out e1);
+					High_tone_proc_alu_fma (s2,e2,pitch,wave,out n1,out n1_2);
 				} else {
-					High_tone_proc_alu (qq,ww,pitch,wave,out e2,out e1);
+					High_tone_proc_alu (s2,e2,pitch,wave,out n1,out n1_2);
 				}
 			} else {
 				//SIMD
 				if (use_fma) {
-					High_tone_proc_sse2_fma (qq,ww,pitch,wave,out e2,out e1);
+					High_tone_proc_sse2_fma (s2,e2,pitch,wave,out n1,out n1_2);
 				} else {
-				    High_tone_proc_sse2_only (qq,ww,pitch,wave,out e2,out e1);
+				    High_tone_proc_sse2_only (s2,e2,pitch,wave,out n1,out n1_2);
 				}
 			}
 
-			ok_l [id2] = e2;
-			ok_r [id2] = e1;
+			ok_l [0] = n1;
+			ok_r [0] = n1_2;
 			//ここまで
 
 
@@ -595,15 +590,13 @@ namespace game_01 {
 			//Arrayの０は自分自身が行う
 			var s2 = str [0];
 			var e2 = str [1];
-			var id2 = 0;
-			var swi3 = simd [0];
 			var ina3 = (ina - ina_1) * s2;
 			ina3 -= (int)ina3;
 
 			float [] n1 = null;
 			float [] n1_2 = null;
 
-			if (!swi3) {
+			if (!simd [0]) {
 				//非SIMD
 				if (use_fma) {
 					Flo_up_alu_fma (ina,ina3,rev,ina_1,s2,e2,da_l,da_r,out n1,out n1_2);
@@ -620,8 +613,8 @@ namespace game_01 {
 				}
 			}
 
-			ary_l [id2] = n1;
-			ary_r [id2] = n1_2;
+			ary_l [0] = n1;
+			ary_r [0] = n1_2;
 			////ここまで
 
 			//終わるまで待機
