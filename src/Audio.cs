@@ -297,7 +297,7 @@ namespace game_01 {
 		private static void Cache_record () {
 			// Playback loop runs in the background until it ends; End_record waits for this task.
 			back_ply = Task.Run (() => {
-				_xa.Rec_ply (ref Audio.wave_lock,Audio.rec_hz);
+				_xa.Rec_ply (ref wave_lock,rec_hz);
 				return 1;
 			});
 		}
@@ -384,10 +384,8 @@ namespace game_01 {
 
 		[MethodImpl (MethodImplOptions.AggressiveInlining)]
 		public static string [] Read_txt (string path) {
-			var ecod = Encoding.UTF8;
-
 			try {
-				return File.ReadAllLines (path,ecod);
+				return File.ReadAllLines (path,Encoding.UTF8);
 			} catch (Exception) {
 
 				return null;
@@ -415,8 +413,7 @@ namespace game_01 {
 			}
 
 			//変更点あるなら上書き保存する
-			var ecod = Encoding.UTF8;
-			File.WriteAllLines (path,dat,ecod);
+			File.WriteAllLines (path,dat,Encoding.UTF8);
 		}
 
 		/// <summary>
@@ -424,7 +421,7 @@ namespace game_01 {
 		/// was read so far, or an empty array.
 		/// </summary>
 		public static byte [] Binary_read (string fil_n) {
-			var shit = new List<byte> { };
+			var dat = new List<byte> { };
 			try {
 				using (var fs = new FileStream (fil_n, FileMode.Open, FileAccess.Read)) {
 					var len = (int)fs.Length;
@@ -436,13 +433,13 @@ namespace game_01 {
 
 						//--
 						for (int i = 44;i < len;i++) {
-							shit.Add (br.ReadByte ());
+							dat.Add (br.ReadByte ());
 						}
 					}
 				}
 			} catch (Exception) {
 			}
-			return shit.ToArray ();
+			return dat.ToArray ();
 		}
 
 		/// <summary>
@@ -493,9 +490,9 @@ namespace game_01 {
 			};
 
 			if (ofd.ShowDialog () == DialogResult.OK) {
-				var bye = ofd.FileName;
+				var fil_n = ofd.FileName;
 				ofd.Dispose ();
-				return bye;
+				return fil_n;
 			} else {
 				ofd.Dispose ();
 				return null;
@@ -757,7 +754,7 @@ namespace game_01 {
 				// takes the remainder.
 				star = max_ind / parallel_max/min_ind * min_ind;
 			} else {
-				star = (double)max_ind / (double)parallel_max;
+				star = (double)max_ind / parallel_max;
 			}
 
 			for (int i = 1; i < parallel_max; i++) {
