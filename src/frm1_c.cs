@@ -178,28 +178,26 @@ namespace game_01
         public static void Temp_save(float[] dat_l, float[] dat_r, int num)
         {
             //非同期
-            string _1 = Environment.CurrentDirectory + @"\TEMP\_" + num.ToString();
+            string fil_n = Environment.CurrentDirectory + @"\TEMP\_" + num.ToString();
             Task t1 = Task.Run(() =>
             {
-                string _2 = _1 + "-0.tmp";
-                using (BinaryWriter rea = new BinaryWriter(new FileStream(_2, FileMode.Create)))
+                using (BinaryWriter bw_l = new BinaryWriter(new FileStream(fil_n + "-0.tmp", FileMode.Create)))
                 {
                     for (int i = 0; i < dat_l.Length; i++)
                     {
                         // Each sample is written as a raw 4-byte little-endian float, with no
                         // header.
-                        rea.Write(dat_l[i]);
+                        bw_l.Write(dat_l[i]);
                     }
                 }
                 return;
             });
 
-            string _3 = _1 + "-1.tmp";
-            using (BinaryWriter ima = new BinaryWriter(new FileStream(_3, FileMode.Create)))
+            using (BinaryWriter bw_r = new BinaryWriter(new FileStream(fil_n + "-1.tmp", FileMode.Create)))
             {
                 for (int i = 0; i < dat_r.Length; i++)
                 {
-                    ima.Write(dat_r[i]);
+                    bw_r.Write(dat_r[i]);
                 }
             }
 
@@ -316,18 +314,18 @@ namespace game_01
                 return res;
             }
 
-            Task[] imawa = new Task[max - 1];
+            Task[] tasks = new Task[max - 1];
             for (int a0 = 1; a0 < max; a0++)
             {
                 // The loop values are copied into locals so that each task sees its own range and
                 // slot. start must hold max+1 boundaries.
-                int b0 = start[a0];
-                int b1 = start[a0 + 1];
-                int b2 = a0;
-                bool _r1 = use_simd[b2];
-                imawa[a0 - 1] = Task.Run(() =>
+                int s = start[a0];
+                int e = start[a0 + 1];
+                int id = a0;
+                bool swi = use_simd[id];
+                tasks[a0 - 1] = Task.Run(() =>
                 {
-                    ary[b2] = Calc(b0, b1, _r1);
+                    ary[id] = Calc(s, e, swi);
                 });
             }
 
@@ -335,7 +333,7 @@ namespace game_01
             // assigned after all the tasks have finished.
             ary[0] = Calc(start[0], start[1], use_simd[0]);
 
-            Audio.Tsk_end_ary(ref imawa);
+            Audio.Tsk_end_ary(ref tasks);
             _ary = ary;
         }
 
@@ -419,22 +417,22 @@ namespace game_01
                     case 2:
                         return 0;
                 }
-                float[] hoge = wait_save_a[pcm_num][a0];
+                float[] delayed = wait_save_a[pcm_num][a0];
                 // A zero-length buffer means this channel gets no delay and is left unchanged.
-                if (0 != hoge.Length)
+                if (0 != delayed.Length)
                 {
-                    Array.Resize(ref hoge, hoge.Length + dat[a0].Length);
-                    Array.Copy(dat[a0], 0, hoge, hoge.Length - dat[a0].Length, dat[a0].Length);
-                    // hoge is now the carried-over tail followed by this block, cut back to this
+                    Array.Resize(ref delayed, delayed.Length + dat[a0].Length);
+                    Array.Copy(dat[a0], 0, delayed, delayed.Length - dat[a0].Length, dat[a0].Length);
+                    // delayed is now the carried-over tail followed by this block, cut back to this
                     // block's length. Each delayed channel therefore comes out late by the saved
                     // length. For example, hz 192000 and delay 20.5 give (int)(192000*20.5/1000) =
                     // 3936 samples.
-                    hoge = new Span<float>(hoge, 0, hoge.Length - wait_save_a[pcm_num][a0].Length).ToArray();
+                    delayed = new Span<float>(delayed, 0, delayed.Length - wait_save_a[pcm_num][a0].Length).ToArray();
                     // The last saved-length samples of this block become the tail carried into the
                     // next call for the same pcm_num. Blocks must arrive in order for the delay to
                     // stay continuous.
                     wait_save_a[pcm_num][a0] = new Span<float>(dat[a0], dat[a0].Length - wait_save_a[pcm_num][a0].Length, wait_save_a[pcm_num][a0].Length).ToArray();
-                    dat[a0] = hoge;
+                    dat[a0] = delayed;
                 }
             }
 
@@ -458,15 +456,15 @@ namespace game_01
         {
             // f_wave must hold at least xa_para entries.
             int max = Frm1_c.xa_para;
-            Task[] imawa = new Task[max - 1];
+            Task[] tasks = new Task[max - 1];
             byte[][] add_tmp = new byte[max][];
 
             for (int a0 = 1; a0 < max; a0++)
             {
-                int b0 = a0;
-                imawa[b0 - 1] = Task.Run(() =>
+                int id = a0;
+                tasks[id - 1] = Task.Run(() =>
                     {
-                        add_tmp[b0] = N_fin_pcm(f_wave[b0], bit);
+                        add_tmp[id] = N_fin_pcm(f_wave[id], bit);
                     }
                 );
             }
@@ -475,7 +473,7 @@ namespace game_01
             add_tmp[0] = N_fin_pcm(f_wave[0], bit);
             byte[] ret2 = Array.Empty<byte>();
 
-            Audio.Tsk_end_ary(ref imawa);
+            Audio.Tsk_end_ary(ref tasks);
             // The chunks are joined in index order, so the output keeps the sample order of the
             // split.
             for (int a0 = 0; a0 < max; a0++)
@@ -490,14 +488,13 @@ namespace game_01
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static byte[] N_fin_pcm(Vec_ary f_wave, int bit)
         {
-            int ta0 = f_wave.simd_type;
             byte[] ret;
 
             switch (bit)
             {
                 case 24:
                     // An unknown simd_type gives null.
-                    ret = ta0 switch
+                    ret = f_wave.simd_type switch
                     {
                         0 => Simd1_cls.Flo_to_bit24_alu(f_wave),
                         1 => Proc_avx.Flo_to_bit24_avx(f_wave),
@@ -506,7 +503,7 @@ namespace game_01
                     };
                     break;
                 case 16:
-                    ret = ta0 switch
+                    ret = f_wave.simd_type switch
                     {
                         0 => Simd1_cls.Flo_to_bit16_alu(f_wave),
                         1 => Proc_avx.Flo_to_bit16_avx(f_wave),
@@ -515,7 +512,7 @@ namespace game_01
                     };
                     break;
                 case 32:
-                    ret = ta0 switch
+                    ret = f_wave.simd_type switch
                     {
                         0 => Simd1_cls.Flo_to_bit32_alu(f_wave),
                         1 => Proc_avx.Flo_to_bit32_avx(f_wave),
