@@ -102,7 +102,7 @@ namespace game_01 {
 				// Slices are cut on whole 6-byte frames so that no frame is split between two
 				// slices.
 				Audio.Tsk_init_ary (
-					out var simd,
+					out _,
 					out para_cou,
 					out var start0,
 					bun,
@@ -111,22 +111,22 @@ namespace game_01 {
 					);
 
 				for (int i = 0; i < para_cou; i++) {
-					int wo = start0 [i];
-					int wo1 = start0 [i + 1];
+					int s = start0 [i];
+					int e = start0 [i + 1];
 
-					var oi = 0;
-					for (int i2 = wo; i2 < wo1; i2 += 6) {
-						oi = i2 / 6;
+					var id = 0;
+					for (int i2 = s; i2 < e; i2 += 6) {
+						id = i2 / 6;
 
 						//左
-						var ka = Fast_Dob_to_Value24 (dat_l [oi]);
+						var ka = Fast_Dob_to_Value24 (dat_l [id]);
 						byt [i2] = ka.Item1;
 						byt [i2 + 1] = ka.Item2;
 						byt [i2 + 2] = ka.Item3;
 
 
 						//右
-						ka = Fast_Dob_to_Value24 (dat_r [oi]);
+						ka = Fast_Dob_to_Value24 (dat_r [id]);
 						byt [i2 + 3] = ka.Item1;
 						byt [i2 + 4] = ka.Item2;
 						byt [i2 + 5] = ka.Item3;
@@ -140,7 +140,7 @@ namespace game_01 {
 				}
 			} else {
 				Audio.Tsk_init_ary (
-					out var simd3,
+					out _,
 					out para_cou,
 					out var start,
 					para,
@@ -150,22 +150,22 @@ namespace game_01 {
 
 				// Each slice writes only its own byte range, so the slices can share byt without
 				// locking.
-				Parallel.For (0,para_cou,thed,(wo1) => {
-					int strt = start [wo1];
-					int end = start [wo1 + 1];
+				Parallel.For (0,para_cou,thed,(n) => {
+					int s = start [n];
+					int e = start [n + 1];
 
-					var all = 0;
-					for (int i = strt; i < end; i += 6) {
-						all = i / 6;
+					var id = 0;
+					for (int i = s; i < e; i += 6) {
+						id = i / 6;
 
 						//左
-						var ka = Fast_Dob_to_Value24 (dat_l [all]);
+						var ka = Fast_Dob_to_Value24 (dat_l [id]);
 						byt [i] = ka.Item1;
 						byt [i + 1] = ka.Item2;
 						byt [i + 2] = ka.Item3;
 
 						//右
-						ka = Fast_Dob_to_Value24 (dat_r [all]);
+						ka = Fast_Dob_to_Value24 (dat_r [id]);
 						byt [i + 3] = ka.Item1;
 						byt [i + 4] = ka.Item2;
 						byt [i + 5] = ka.Item3;
@@ -191,14 +191,12 @@ namespace game_01 {
 		/// BitConverter on this machine.
 		/// </summary>
 		public static byte [] Ret_32bit (float [] dat_l,float [] dat_r,int para,int bun) {
-			int ind = 0;
-
 			byte [] byt = new byte [dat_l.Length * 8];
 			int para_cou = 0;
 
 			if (para == 1) {
 				Audio.Tsk_init_ary (
-					out var simd,
+					out _,
 					out para_cou,
 					out var start0,
 					bun,
@@ -238,7 +236,7 @@ namespace game_01 {
 				}
 			} else {
 				Audio.Tsk_init_ary (
-					out var simd2,
+					out _,
 					out para_cou,
 					out var start,
 					para,
