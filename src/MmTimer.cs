@@ -112,20 +112,16 @@ namespace game_01
 
         public int Ex_timer_start(TimerFlag tfg, ref DgMmTimerCallback buf, DgMmTimerCallback dgtc, int time, int track)
         {
-            Int32 _timerDuration = time; // ms
-
             //  API call -마지막 인수는 콜배 함수의 매개변수로 사용된다. 공용체 데이터형으로 데이터 타입을 맞추어야 한다. 대리자가 어느 함수와 호출목적인지 구분해서 알려준다.  상수영역의 NULL 타이머부분
             dgtc.Invoke(track, 0, 0, 0, 0);  
             // The delegate is handed to native code, so the caller must keep buf referenced until
             // the timer is killed. Otherwise the GC can collect it while winmm still calls it.
             buf = new DgMmTimerCallback(dgtc.Invoke);
 
-            // Delay and resolution are both set to time. For example, time 10 fires about every 10
-            // ms when tfg is periodic. track travels as dwUser and comes back as the callback's
-            // first argument. A return of 0 means the event was not created.
-            int _mmTimerID = timeSetEvent(_timerDuration, _timerDuration, buf, (IntPtr)track, tfg);
-
-            return _mmTimerID;
+            // Delay and resolution are both set to time (ms). For example, time 10 fires about every
+            // 10 ms when tfg is periodic. track travels as dwUser and comes back as the callback's
+            // third argument. A return of 0 means the event was not created.
+            return timeSetEvent(time, time, buf, (IntPtr)track, tfg);
         }
 
         public void Ex_timer_end(ref DgMmTimerCallback buf, int timerID, int timer)

@@ -98,8 +98,7 @@ namespace game_01
                 // Deserialize reads from the current position, so the stream must be rewound to
                 // the start written by Serialize.
                 aStream.Seek(0, SeekOrigin.Begin);
-                T  aCopy = (T)aBinaryFormatter.Deserialize(aStream);
-                return aCopy;
+                return (T)aBinaryFormatter.Deserialize(aStream);
             }   // using
         }
     }   // public static class 
