@@ -8,7 +8,7 @@ using Xunit;
 
 namespace game_01.Tests {
 	/// <summary>
-	/// The helper jobs: gap filling, 24/32-bit packing, text and wave files, temp files and
+	/// The helpers: gap filling, 24/32-bit packing, text and wave files, temp files and
 	/// deep copies.
 	/// </summary>
 	public class HelperTests {
